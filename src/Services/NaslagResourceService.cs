@@ -35,7 +35,7 @@ public static class NaslagResourceService
     public static void Open(NaslagResource resource)
     {
         string target;
-        if (resource.Storage == NaslagResourceStorage.Remote)
+        if (resource.Storage == NaslagResourceStorage.Online)
         {
             target = NaslagLink.NormalizeURL(resource.Url ?? "") ?? throw new InvalidDataException("De koppeling is niet geldig.");
         }

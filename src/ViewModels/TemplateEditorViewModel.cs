@@ -55,9 +55,9 @@ public sealed class TemplateEditorViewModel : ObservableObject
 
     public void SetSessionAudio(SessionAudioSettings? settings)
     {
-        // The template keeps the result of cloning with keepLibraryReference false, not the
+        // The template keeps the result of cloning with package false, not the
         // settings object the caller passed.
-        _template.SessionAudio = AudioClipService.Clone(settings, keepLibraryReference: false);
+        _template.SessionAudio = AudioClipService.Clone(settings, package: false);
         OnPropertyChanged(nameof(SessionAudio));
         OnPropertyChanged(nameof(SessionAudioDisplay));
         Persist();
