@@ -1,0 +1,36 @@
+/*
+ * The Cliënten tab: the filtered client list and the selected client in a ClientDetailView. The
+ * detail gets the store and the shell as soon as the tab receives the ShellViewModel, before any
+ * client can be selected.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using ValvoVio.ViewModels;
+
+namespace ValvoVio.Views;
+
+public partial class ClientsTab : UserControl
+{
+    private ShellViewModel Shell => (ShellViewModel)DataContext;
+
+    public ClientsTab()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is not ShellViewModel shell) return;
+            Detail.Store = shell.Store;
+            Detail.Shell = shell;
+        };
+    }
+
+    private void AddClient_Click(object sender, RoutedEventArgs e)
+    {
+        var owner = Window.GetWindow(this);
+        if (!LicenseGuard.Check(owner, Shell.License)) return;
+        var client = Shell.AddClient();
+        Shell.SelectedClient = client;
+        new ClientEditWindow(client, Shell.Store) { Owner = owner }.ShowDialog();
+        Detail.Refresh();
+    }
+}
