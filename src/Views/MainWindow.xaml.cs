@@ -20,6 +20,8 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         DataContext = Shell = new ShellViewModel();
+        // Step edits are saved when the step selection moves; the last one is saved on closing.
+        Closing += (_, _) => Shell.Store.Save();
     }
 
     private void Tab_Click(object sender, RoutedEventArgs e) =>
@@ -83,23 +85,11 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A small modal password prompt built in code; null when it is cancelled.
+    /// The typed password, or null when the prompt is cancelled.
     /// </summary>
     private string? AskPassword(string label)
     {
-        var box = new PasswordBox { Margin = new Thickness(12), MinWidth = 300, Height = 28, VerticalContentAlignment = VerticalAlignment.Center };
-        var ok = new Button { Content = "OK", IsDefault = true, Width = 80, Margin = new Thickness(0, 0, 8, 0) };
-        var cancel = new Button { Content = "Annuleer", IsCancel = true, Width = 80 };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(12, 0, 12, 12) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        var panel = new StackPanel();
-        panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(12, 12, 12, 4) });
-        panel.Children.Add(box);
-        panel.Children.Add(buttons);
-        var prompt = new Window { Title = "Wachtwoord", Content = panel, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, ResizeMode = ResizeMode.NoResize };
-        ok.Click += (_, _) => prompt.DialogResult = true;
-        box.Loaded += (_, _) => box.Focus();
-        return prompt.ShowDialog() == true ? box.Password : null;
+        var box = new PasswordBox();
+        return InputPrompt.Show(this, "Wachtwoord", label, box) ? box.Password : null;
     }
 }
