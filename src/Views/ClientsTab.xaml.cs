@@ -16,6 +16,20 @@ public partial class ClientsTab : UserControl
     public ClientsTab()
     {
         InitializeComponent();
+        // A client's "Nieuwe sessie" opens the session builder for that client; a session row opens
+        // the session as the Sessies tab does.
+        Detail.NewSessionRequested += client =>
+        {
+            var owner = Window.GetWindow(this);
+            if (!LicenseGuard.Check(owner, Shell.License)) return;
+            new SessionBuilderWindow(Shell.Store, null, client) { Owner = owner }.ShowDialog();
+            Detail.Refresh();
+        };
+        Detail.OpenSessionRequested += session =>
+        {
+            SessionRunWindow.Open(Window.GetWindow(this), Shell.Store, Shell.License, session);
+            Detail.Refresh();
+        };
         DataContextChanged += (_, _) =>
         {
             if (DataContext is not ShellViewModel shell) return;
