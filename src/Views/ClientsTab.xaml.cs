@@ -1,7 +1,8 @@
 /*
  * The Cliënten tab: the filtered client list and the selected client in a ClientDetailView. The
  * detail gets the store and the shell as soon as the tab receives the ShellViewModel, before any
- * client can be selected.
+ * client can be selected. The other tabs change and delete sessions while this tab stays alive
+ * but hidden, so the detail is rebuilt from the store each time the tab is shown.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -30,6 +31,7 @@ public partial class ClientsTab : UserControl
             SessionRunWindow.Open(Window.GetWindow(this), Shell.Store, Shell.License, session);
             Detail.Refresh();
         };
+        IsVisibleChanged += (_, _) => { if (IsVisible) Detail.Refresh(); };
         DataContextChanged += (_, _) =>
         {
             if (DataContext is not ShellViewModel shell) return;

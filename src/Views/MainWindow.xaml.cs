@@ -20,8 +20,9 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         DataContext = Shell = new ShellViewModel();
-        // Step edits are saved when the step selection moves; the last one is saved on closing.
-        Closing += (_, _) => Shell.Store.Save();
+        // Step edits are saved when the step selection moves, a topic's when the naslag selection
+        // moves; the last of each is saved on closing.
+        Closing += (_, _) => { Shell.SelectedNaslagTopic = null; Shell.Store.Save(); };
     }
 
     private void Tab_Click(object sender, RoutedEventArgs e) =>

@@ -57,6 +57,8 @@ public partial class NaslagDetailView : UserControl
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
+        // Leaving a topic in any way saves its edits, as Prev/Next does.
+        if (IsEditing && e.OldValue is NaslagTopic left) Store?.UpdateTopic(left);
         var topic = Current;
         // A topic whose name and text are both empty counts as just created and opens straight in
         // the editor; any other topic opens read-only.
