@@ -20,7 +20,8 @@ namespace ValvoVio.Views;
 
 public partial class StepEditorView : UserControl
 {
-    private const string AudioFilter = "Audio (*.wav;*.mp3;*.m4a;*.aac;*.wma)|*.wav;*.mp3;*.m4a;*.aac;*.wma|Alle bestanden (*.*)|*.*";
+    /// <summary>Also the session-structure editor's filter for session audio.</summary>
+    internal const string AudioFilter = "Audio (*.wav;*.mp3;*.m4a;*.aac;*.wma)|*.wav;*.mp3;*.m4a;*.aac;*.wma|Alle bestanden (*.*)|*.*";
 
     public ShellViewModel? Shell { get; set; }
 

@@ -167,7 +167,7 @@ public partial class StructureTab : UserControl
         var dialog = new OpenFileDialog
         {
             Title = "Sessie-audio kiezen",
-            Filter = "Audio (*.wav;*.mp3;*.m4a;*.aac;*.wma)|*.wav;*.mp3;*.m4a;*.aac;*.wma|Alle bestanden (*.*)|*.*",
+            Filter = StepEditorView.AudioFilter,
         };
         if (dialog.ShowDialog(owner) != true) return;
         editor.SetSessionAudio(new SessionAudioSettings { Clip = AudioClipService.Import(dialog.FileName, "") });
