@@ -129,7 +129,8 @@ public partial class HtmlView : UserControl
 
     void OnNavigationCompleted(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
     {
-        if (!_navigating) return;
+        // A navigation cancelled by a newer one is skipped, so the newer page's completion measures.
+        if (!_navigating || !e.IsSuccess) return;
         _navigating = false;
         MeasureHeight();
     }

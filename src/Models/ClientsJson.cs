@@ -1,7 +1,7 @@
 /*
  * Loads and saves the full client list as one indented JSON array, using a single shared options
- * object. Load always returns a list: an empty one when the file is missing, holds JSON null, or
- * cannot be read or parsed. Save rewrites the whole file from the given sequence.
+ * object. Load returns an empty list when the file is missing or holds JSON null, and throws when
+ * it cannot be read or parsed. Save rewrites the whole file from the given sequence.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -34,9 +34,9 @@ namespace ValvoVio.Models
             {
                 return JsonSerializer.Deserialize<List<Client>>(File.ReadAllText(path), Options) ?? new List<Client>();
             }
-            catch
+            catch (Exception ex)
             {
-                return new List<Client>();
+                throw new InvalidDataException($"{path} kon niet worden gelezen: {ex.Message}", ex);
             }
         }
 

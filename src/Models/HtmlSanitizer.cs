@@ -86,7 +86,7 @@ namespace ValvoVio.Models
             return sb.ToString().ToLowerInvariant();
         }
 
-        /// <summary>De ruwe tekst vanaf de eerste spatie/tab/newline (een afsluitende "/" getrimd).</summary>
+        /// <summary>De ruwe tekst vanaf de eerste spatie/tab/newline (een afsluitende "/" getrimd, behalve na een waarde zonder aanhalingstekens).</summary>
         private static string AttrString(string inner)
         {
             // Finds the first whitespace character. The slice starting there keeps its leading
@@ -99,15 +99,16 @@ namespace ValvoVio.Models
                 i++;
             }
             string attrs = inner.Substring(i);
-            return attrs.EndsWith("/") ? attrs.Substring(0, attrs.Length - 1) : attrs;
+            bool closing = attrs.EndsWith("/") && (char.IsWhiteSpace(attrs[^2]) || attrs[^2] == '"' || attrs[^2] == '\'');
+            return closing ? attrs.Substring(0, attrs.Length - 1) : attrs;
         }
 
         /// <summary>Waarde van `name="..."` uit een ruwe attributentekst, of null.</summary>
         private static string? AttrValue(string name, string attrs)
         {
             // The search is case-insensitive and requires "name=" with no spaces around "=". The
-            // match must sit at the start or after a space or tab, so "data-src=" is never taken
-            // for "src=".
+            // match must sit at the start or after whitespace, so "data-src=" is never taken for
+            // "src=".
             string needle = (name + "=").ToLowerInvariant();
             for (int idx = 0; idx + needle.Length <= attrs.Length; idx++)
             {
@@ -116,7 +117,7 @@ namespace ValvoVio.Models
                 {
                     if (char.ToLowerInvariant(attrs[idx + k]) != needle[k]) { match = false; break; }
                 }
-                bool leftBoundary = idx == 0 || attrs[idx - 1] == ' ' || attrs[idx - 1] == '\t';
+                bool leftBoundary = idx == 0 || char.IsWhiteSpace(attrs[idx - 1]);
                 if (match && leftBoundary)
                 {
                     int start = idx + needle.Length;
@@ -126,7 +127,7 @@ namespace ValvoVio.Models
                     char q = attrs[start];
                     var val = new StringBuilder();
                     // A quoted value runs to the matching quote, or to the end of the text if that
-                    // quote is missing. An unquoted value stops at a space or tab. For example, "
+                    // quote is missing. An unquoted value stops at whitespace. For example, "
                     // style='color:red' x" gives "color:red".
                     if (q == '"' || q == '\'')
                     {
@@ -135,7 +136,7 @@ namespace ValvoVio.Models
                     }
                     else
                     {
-                        while (start < attrs.Length && attrs[start] != ' ' && attrs[start] != '\t')
+                        while (start < attrs.Length && !char.IsWhiteSpace(attrs[start]))
                         { val.Append(attrs[start]); start++; }
                     }
                     return val.ToString();
@@ -265,9 +266,9 @@ namespace ValvoVio.Models
                 if (html[i] == '<')
                 {
                     int gt = html.IndexOf('>', i + 1);
-                    // Without a closing ">", the rest of the input is kept as text and parsing
-                    // stops.
-                    if (gt < 0) { Append(new TextNode { Text = html.Substring(i) }); break; }
+                    // Without a closing ">", the rest of the input is kept as text, its "<"
+                    // escaped so no tag can open there, and parsing stops.
+                    if (gt < 0) { Append(new TextNode { Text = html.Substring(i).Replace("<", "&lt;") }); break; }
                     string inner = html.Substring(i + 1, gt - (i + 1)); // inhoud tussen < en >
                     i = gt + 1;
 
@@ -288,8 +289,9 @@ namespace ValvoVio.Models
                     if (tag.Length == 0) continue;
                     string attrs = AttrString(inner);
                     // Both an explicit trailing "/" and a void tag name make the element a
-                    // childless leaf that is never pushed onto the stack.
-                    bool selfClose = inner.EndsWith("/") || VoidTags.Contains(tag);
+                    // childless leaf that is never pushed onto the stack. A "/" that AttrString
+                    // kept ends an unquoted value, such as a URL, and closes nothing.
+                    bool selfClose = (inner.EndsWith("/") && !attrs.EndsWith("/")) || VoidTags.Contains(tag);
                     if (selfClose) { Append(new ElementNode { Tag = tag, Attrs = attrs }); continue; }
                     // An unclosed li is closed when a sibling li opens directly on top of it. For
                     // example "<ul><li>a<li>b</ul>" yields two items instead of nested ones.

@@ -156,7 +156,7 @@ public static class IntakesJson
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
     };
 
-    /// <summary>A missing, unreadable or malformed file gives an empty list.</summary>
+    /// <summary>A missing file gives an empty list; an unreadable or malformed one is thrown.</summary>
     public static List<T> Load<T>(string path)
     {
         if (!File.Exists(path)) return [];
@@ -164,9 +164,9 @@ public static class IntakesJson
         {
             return JsonSerializer.Deserialize<List<T>>(File.ReadAllText(path), Options) ?? [];
         }
-        catch
+        catch (Exception ex)
         {
-            return [];
+            throw new InvalidDataException($"{path} kon niet worden gelezen: {ex.Message}", ex);
         }
     }
 

@@ -109,11 +109,12 @@ public sealed class NaslagMergeItem : ObservableObject
     public string NewPreview => Kind is NaslagChangedTopic ct ? Strip(ct.New) : "";
 
     /// <summary>
-    /// Tags are removed without leaving a space, then entities are decoded and the result trimmed:
-    /// "&lt;p&gt;A &amp;amp; B&lt;/p&gt;" becomes "A &amp; B".
+    /// Tags are removed without leaving a space, then entities are decoded, &amp;amp; last so its
+    /// result is not decoded again, and the result trimmed: "&lt;p&gt;A &amp;amp; B&lt;/p&gt;"
+    /// becomes "A &amp; B".
     /// </summary>
     private static string Strip(string html) =>
-        Regex.Replace(html, @"<[^>]+>", "").Replace("&amp;", "&").Replace("&lt;", "<").Replace("&gt;", ">").Replace("&nbsp;", " ").Trim();
+        Regex.Replace(html, @"<[^>]+>", "").Replace("&lt;", "<").Replace("&gt;", ">").Replace("&nbsp;", " ").Replace("&amp;", "&").Trim();
 }
 
 public static class NaslagMerge

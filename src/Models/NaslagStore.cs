@@ -146,8 +146,10 @@ public static class NaslagJson
                 // An empty old list yields an empty library and leaves the file untouched.
                 if (chaptersOld.Count == 0) return [];
                 var booksOld = new List<NaslagBook> { new() { Name = "Principles 1.0", Chapters = [.. chaptersOld] } };
-                // Rewriting in the new layout means the next load takes the first branch.
-                Save(booksOld, path);
+                // Rewriting in the new layout means the next load takes the first branch. When the
+                // file cannot be written, the books are still returned and the next load converts
+                // again.
+                try { Save(booksOld, path); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                 return booksOld;
             }
             // When neither key is found, the text is treated as a bare topic array and every topic
@@ -159,14 +161,14 @@ public static class NaslagJson
             var boek = new NaslagBook { Name = "Principles 1.0" };
             boek.Chapters.Add(chapter);
             var books = new List<NaslagBook> { boek };
-            Save(books, path);
+            try { Save(books, path); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             return books;
         }
-        catch
+        catch (Exception ex)
         {
-            // Any read or parse failure yields an empty library, as does a missing file, so the
-            // caller cannot tell these cases apart.
-            return [];
+            // Any read or parse failure is thrown, so the caller can tell it from a missing file
+            // and no later save replaces the library with an empty one.
+            throw new InvalidDataException($"{path} kon niet worden gelezen: {ex.Message}", ex);
         }
     }
 

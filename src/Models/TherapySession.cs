@@ -322,8 +322,8 @@ public static class SessionsJson
 
     public static List<TherapySession> Load(string path)
     {
-        // A missing file, an unreadable file, malformed JSON and a document that deserializes to
-        // null all produce an empty list. Callers cannot tell these cases apart.
+        // A missing file and a document that deserializes to null produce an empty list. An
+        // unreadable file or malformed JSON is thrown, so no later save replaces it with that list.
         if (!File.Exists(path))
             return new List<TherapySession>();
         try
@@ -331,9 +331,9 @@ public static class SessionsJson
             var json = File.ReadAllText(path);
             return JsonSerializer.Deserialize<List<TherapySession>>(json, Options) ?? new List<TherapySession>();
         }
-        catch
+        catch (Exception ex)
         {
-            return new List<TherapySession>();
+            throw new InvalidDataException($"{path} kon niet worden gelezen: {ex.Message}", ex);
         }
     }
 
@@ -406,7 +406,7 @@ public static class TemplatesJson
 
     public static List<SessionTemplate> Load(string path)
     {
-        // Any read or parse failure yields an empty list, exactly as in the session loader.
+        // Any read or parse failure is thrown, exactly as in the session loader.
         if (!File.Exists(path))
             return new List<SessionTemplate>();
         try
@@ -414,9 +414,9 @@ public static class TemplatesJson
             var json = File.ReadAllText(path);
             return JsonSerializer.Deserialize<List<SessionTemplate>>(json, Options) ?? new List<SessionTemplate>();
         }
-        catch
+        catch (Exception ex)
         {
-            return new List<SessionTemplate>();
+            throw new InvalidDataException($"{path} kon niet worden gelezen: {ex.Message}", ex);
         }
     }
 

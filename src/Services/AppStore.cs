@@ -49,9 +49,11 @@ public sealed class AppStore
 
     public AppStore()
     {
-        // A null result means there is no usable structure file; in that case the built-in default
-        // steps are used and written out below.
+        // A null result for a missing structure file means the built-in default steps are used and
+        // written out below. A file that exists but cannot be read stops the start, so the defaults
+        // never overwrite it.
         var structure = StructureJson.Load(AppPaths.StructureFile);
+        if (structure == null && File.Exists(AppPaths.StructureFile)) throw new InvalidDataException($"{AppPaths.StructureFile} kon niet worden gelezen.");
         Steps = structure?.Steps ?? DefaultSteps();
         // Zorg dat de eerste/laatste vlaggen kloppen (ook bij een verouderd
         // structuur-bestand zonder IsFirst/IsLast).
@@ -115,7 +117,10 @@ public sealed class AppStore
         Replace(Sessions, SessionsJson.Load(AppPaths.SessionsFile));
         Replace(Clients, ClientsJson.Load(AppPaths.ClientsFile));
         Replace(Templates, TemplatesJson.Load(AppPaths.TemplatesFile));
-        Replace(IntakeTemplates, IntakesJson.Load<IntakeTemplate>(AppPaths.IntakeTemplatesFile));
+        var intakeTemplates = IntakesJson.Load<IntakeTemplate>(AppPaths.IntakeTemplatesFile);
+        // As at start-up, an empty file still leaves the standard template.
+        if (intakeTemplates.Count == 0) intakeTemplates.Add(IntakeTemplate.Standard());
+        Replace(IntakeTemplates, intakeTemplates);
         Replace(Intakes, IntakesJson.Load<ClientIntake>(AppPaths.IntakesFile));
         // The reference books are reloaded before normalization and migration, matching the order
         // used by the constructor.

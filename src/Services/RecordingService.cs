@@ -74,7 +74,10 @@ public sealed class RecordingService : IDisposable {
             StateChanged?.Invoke();
         };
 
-        _waveIn.StartRecording();
+        // A capture that cannot start, for example without an input device, releases the file
+        // and the device again before the error reaches the caller.
+        try { _waveIn.StartRecording(); }
+        catch { _writer.Dispose(); _writer = null; _waveIn.Dispose(); _waveIn = null; throw; }
         IsRecording = true;
         IsPaused = false;
         StateChanged?.Invoke();
@@ -102,8 +105,9 @@ public sealed class RecordingService : IDisposable {
         _player = new WaveOutEvent();
         _player.Init(_reader);
         // StopPlayback can run again after this: null fields are skipped and StateChanged fires
-        // only while IsPlaying is still true.
-        _player.PlaybackStopped += (_, _) => StopPlayback();
+        // only while IsPlaying is still true. A late stop event from a player that was already
+        // replaced is ignored, so it cannot end the new playback.
+        _player.PlaybackStopped += (sender, _) => { if (sender == _player) StopPlayback(); };
         _player.Play();
         IsPlaying = true;
         StateChanged?.Invoke();

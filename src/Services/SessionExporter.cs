@@ -79,7 +79,8 @@ public static class SessionExporter
 
     /// <summary>
     /// Appends the chosen sections after the store-generated body in a fixed order: report, run
-    /// note, notes, audio. Run note and notes are skipped when blank, even if they were selected.
+    /// note, notes, audio. A chosen run note and notes go inside the report when it is chosen too,
+    /// so each shows once. Run note and notes are skipped when blank, even if they were selected.
     /// </summary>
     private static string BuildExportHtml(TherapySession session, string body,
         bool includeReport, bool includeRunNote, bool includeNotes, string? audioFileName)
@@ -87,11 +88,11 @@ public static class SessionExporter
         var title = string.IsNullOrWhiteSpace(session.Name) ? "Sessie" : session.Name;
         var content = new StringBuilder(body);
 
-        if (includeReport) SessionReportHtml.AppendSection(content, session);
+        if (includeReport) SessionReportHtml.AppendSection(content, session, includeRunNote, includeNotes);
 
-        if (includeRunNote && !string.IsNullOrWhiteSpace(session.RunNote))
+        if (includeRunNote && !includeReport && !string.IsNullOrWhiteSpace(session.RunNote))
             content.Append($"<h2>Aantekeningen</h2><p>{NotesToHtml(session.RunNote)}</p>");
-        if (includeNotes && !string.IsNullOrWhiteSpace(session.Notes))
+        if (includeNotes && !includeReport && !string.IsNullOrWhiteSpace(session.Notes))
             content.Append($"<h2>Sessienotities</h2><p>{NotesToHtml(session.Notes)}</p>");
         if (!string.IsNullOrEmpty(audioFileName))
             content.Append($"<h2>Audio</h2><audio controls src=\"{audioFileName}\"></audio>");
@@ -145,10 +146,10 @@ public static class SessionReportHtml
 {
     /// <summary>
     /// The heading and the meta line are always written. Every other part appears only when it has
-    /// content: SUD scores when either score is set, each text field when it is not blank, and the
-    /// techniques and annotation lists when they have entries.
+    /// content: SUD scores when either score is set, each text field when it is not blank (notes and
+    /// run note only when included), and the techniques and annotation lists when they have entries.
     /// </summary>
-    public static void AppendSection(StringBuilder html, TherapySession session)
+    public static void AppendSection(StringBuilder html, TherapySession session, bool includeRunNote, bool includeNotes)
     {
         var report = session.Report;
         html.Append("<section class=\"session-report\"><h1>Sessieverslag</h1>");
@@ -187,8 +188,8 @@ public static class SessionReportHtml
         AddText(html, "Resultaat", report.Result);
         AddText(html, "Afspraken", report.Agreements);
         AddText(html, "Volgend aandachtspunt", report.NextFocus);
-        AddText(html, "Vrije notities", session.Notes);
-        AddText(html, "Aantekeningen tijdens de sessie", session.RunNote);
+        if (includeNotes) AddText(html, "Vrije notities", session.Notes);
+        if (includeRunNote) AddText(html, "Aantekeningen tijdens de sessie", session.RunNote);
 
         var annotations = session.OrderedStepAnnotations.ToList();
         if (annotations.Count > 0)

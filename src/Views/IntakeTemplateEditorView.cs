@@ -258,8 +258,13 @@ public sealed class IntakeTemplateEditorView : UserControl
         stack.Children.Add(required);
         var border = new Border { Background = new SolidColorBrush(Color.FromRgb(247, 247, 247)), CornerRadius = new CornerRadius(6), Padding = new Thickness(10), Margin = new Thickness(0, 10, 0, 0), Child = stack };
         border.AllowDrop = true;
-        // Shows the move cursor only for question payloads.
-        border.DragOver += (_, e) => e.Effects = e.Data.GetDataPresent(QuestionDragFormat) ? DragDropEffects.Move : DragDropEffects.None;
+        // Shows the move cursor only for question payloads, and then marks the event handled so the
+        // section card around it does not refuse the question again.
+        border.DragOver += (_, e) =>
+        {
+            e.Effects = e.Data.GetDataPresent(QuestionDragFormat) ? DragDropEffects.Move : DragDropEffects.None;
+            e.Handled = e.Effects == DragDropEffects.Move;
+        };
         border.Drop += (_, e) =>
         {
             if (e.Data.GetData(QuestionDragFormat) is not string raw) return;

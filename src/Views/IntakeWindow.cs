@@ -294,6 +294,7 @@ namespace ValvoVio.Views
             if (_building) return;
             _intake.SetValue(question.Id, value);
             Save();
+            UpdateToolbar();
         }
 
         private void SetComment(IntakeQuestion question, string comment)
@@ -406,18 +407,26 @@ namespace ValvoVio.Views
             // ShowDialog returns a nullable bool, so cancelling or closing the dialog returns
             // without writing anything.
             if (save.ShowDialog(owner) != true) return;
-            File.WriteAllText(save.FileName, Html(intake, client), Encoding.UTF8);
-
-            var audio = RecordingService.IntakePathFor(intake.Id);
-            // The audio question appears only when a recording file exists, and its default answer
-            // is No. Pressing Enter therefore leaves the audio out.
-            if (File.Exists(audio) && MessageBox.Show(owner, "Wil je de audio-opname als apart bestand naast de export plaatsen?\n\nStandaard wordt audio vanwege privacy niet toegevoegd.", "Audio toevoegen?", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
+            // A write or copy that fails is reported, as in the session export.
+            try
             {
-                // The audio copy takes the export's base name with a .wav extension. For example,
-                // "Intake - X.html" gets "Intake - X.wav" in the same folder, and an existing file
-                // there is overwritten.
-                var destination = Path.Combine(Path.GetDirectoryName(save.FileName)!, Path.GetFileNameWithoutExtension(save.FileName) + ".wav");
-                File.Copy(audio, destination, overwrite: true);
+                File.WriteAllText(save.FileName, Html(intake, client), Encoding.UTF8);
+
+                var audio = RecordingService.IntakePathFor(intake.Id);
+                // The audio question appears only when a recording file exists, and its default answer
+                // is No. Pressing Enter therefore leaves the audio out.
+                if (File.Exists(audio) && MessageBox.Show(owner, "Wil je de audio-opname als apart bestand naast de export plaatsen?\n\nStandaard wordt audio vanwege privacy niet toegevoegd.", "Audio toevoegen?", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
+                {
+                    // The audio copy takes the export's base name with a .wav extension. For example,
+                    // "Intake - X.html" gets "Intake - X.wav" in the same folder, and an existing file
+                    // there is overwritten.
+                    var destination = Path.Combine(Path.GetDirectoryName(save.FileName)!, Path.GetFileNameWithoutExtension(save.FileName) + ".wav");
+                    File.Copy(audio, destination, overwrite: true);
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                MessageBox.Show(owner, ex.Message, "Exporteren mislukt", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -19,7 +19,13 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        DataContext = Shell = new ShellViewModel();
+        // A data file that cannot be read ends the start with its message, before anything is saved.
+        try { DataContext = Shell = new ShellViewModel(); }
+        catch (InvalidDataException ex)
+        {
+            MessageBox.Show(ex.Message, "Gegevens laden mislukt", MessageBoxButton.OK, MessageBoxImage.Error);
+            Environment.Exit(1);
+        }
         // Step edits are saved when the step selection moves, a topic's when the naslag selection
         // moves; the last of each is saved on closing.
         Closing += (_, _) => { Shell.SelectedNaslagTopic = null; Shell.Store.Save(); };

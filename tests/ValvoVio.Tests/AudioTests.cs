@@ -1,6 +1,7 @@
 /*
  * Audio clips for steps, substeps and sessions: import of a WAV, a recording turned into a clip,
- * and the structure file export and import that carries the clips along.
+ * the structure file export and import that carries the clips along, and a recording that cannot
+ * start.
  */
 using ValvoVio.Models;
 using ValvoVio.Services;
@@ -65,5 +66,15 @@ public class AudioTests
         Assert.NotSame(saved.SessionAudio, session.SessionAudio);
         editor.SetSessionAudio(null);
         Assert.Null(new AppStore().Templates.Single().SessionAudio);
+    }
+
+    [Fact]
+    public void Recording_WithoutInputDevice_FailsAndReleasesTheFile()
+    {
+        TestData.FreshStore();
+        var recording = new RecordingService(Guid.NewGuid());
+        Assert.ThrowsAny<Exception>(recording.StartRecording);
+        Assert.False(recording.IsRecording);
+        using var reopened = new FileStream(recording.FilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
     }
 }

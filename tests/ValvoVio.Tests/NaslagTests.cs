@@ -229,5 +229,6 @@ public class NaslagTests
         Assert.DoesNotContain("<img", clean);
         Assert.DoesNotContain("<iframe", clean);
         Assert.Contains("<u>onder</u>", clean);
+        Assert.Equal("<p>Rust &lt; onrust</p>", HtmlSanitizer.Clean("Rust < onrust"));
     }
 }

@@ -31,6 +31,18 @@ public class StoreTests
     }
 
     [Fact]
+    public void Start_WithUnreadableDataFile_StopsAndLeavesTheFile()
+    {
+        foreach (var path in new[] { AppPaths.StructureFile, AppPaths.SessionsFile, AppPaths.TemplatesFile, AppPaths.ClientsFile, AppPaths.IntakesFile, AppPaths.NaslagFile })
+        {
+            TestData.FreshStore();
+            File.WriteAllText(path, "[ { \"name\": ");
+            Assert.Throws<InvalidDataException>(() => new AppStore());
+            Assert.Equal("[ { \"name\": ", File.ReadAllText(path));
+        }
+    }
+
+    [Fact]
     public void StepLibrary_AddEditMoveAndDelete_PersistSanitized()
     {
         var store = TestData.FreshStore();
