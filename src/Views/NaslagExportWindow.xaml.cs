@@ -1,60 +1,112 @@
 /*
- * Row models for choosing chapters to export. Each chapter row carries its own selection and
- * starts selected. Each book row derives a three-state check from its chapters and pushes a new
- * state down to all of them.
+ * Lets the user tick chapters across all books and writes only the ticked ones as a package file.
+ * Every chapter row is wired to refresh its book's three-state checkbox and the "partial" banner
+ * on any change, so the banner always follows the current selection. Export builds new books from
+ * each book's selected chapters, asks for a path, then packages and saves.
  */
-using ValvoVio.Models;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
-using ValvoVio.ViewModels;
+using ValvoVio.Models;
 using ValvoVio.Services;
+
 namespace ValvoVio.Views;
 
-public sealed class NaslagExportChapterRow : ObservableObject
+/// <summary>
+/// Kies welke hoofdstukken je deelt, en sla een .hkp op. Hele boeken aan/uit; per
+/// hoofdstuk afvinkbaar. Banner "opgedeeld" als niet alles is gekozen.
+/// </summary>
+public partial class NaslagExportWindow : Window
 {
-    public NaslagChapter Item { get; init; } = new();
-    public bool IsSelected
-    {
-        get => _selected;
-        set => Set(ref _selected, value);
-    }
-    private bool _selected = true;
-    public string Title => $"{Item.DisplayTitle}  ({Item.Topics.Count})";
-}
+    private readonly List<NaslagExportBookRow> _rows;
 
-public sealed class NaslagExportBookRow : ObservableObject
-{
-    public NaslagBook Item { get; init; } = new();
-    public List<NaslagExportChapterRow> Chapters { get; init; } = new();
-    public string Title => Item.DisplayTitle;
-
-    /// Bewerkbare 3-staten-status die alle hoofdstukken in dit boek aan/uit schakelt.
-    public bool? IsChecked
+    public NaslagExportWindow(IEnumerable<NaslagBook> books)
     {
-        get
+        InitializeComponent();
+        _rows = books.Select(b =>
         {
-            if (Chapters.Count == 0) return false;
-            if (Chapters.All(c => c.IsSelected)) return true;
-            // No chapters counts as unchecked. When all are selected the check is true, when some
-            // are selected it is null, and when none are it is false; for example, 2 of 3 selected
-            // gives null.
-            return Chapters.Any(c => c.IsSelected) ? (bool?)null : false;
-        }
-        set
-        {
-            // A null value, as from clicking an indeterminate box, is treated as false and clears
-            // every chapter.
-            bool v = value == true;
-            foreach (var c in Chapters) c.IsSelected = v;
-            OnPropertyChanged(nameof(IsChecked));
-        }
+            var row = new NaslagExportBookRow
+            {
+                Item = b,
+                Chapters = b.Chapters.Select(c => new NaslagExportChapterRow { Item = c }).ToList()
+            };
+            // The lambda captures this book's row, so a change in a chapter only recomputes its
+            // own book's checkbox, then the shared banner.
+            foreach (var p in row.Chapters)
+                p.PropertyChanged += (_, _) => { row.RefreshChecked(); UpdateBanner(); };
+            return row;
+        }).ToList();
+        List.ItemsSource = _rows;
+        // No chapter has fired a change yet, so the banner is set once here from the starting
+        // selection.
+        UpdateBanner();
     }
 
+    private IEnumerable<NaslagExportChapterRow> AllChapterRows => _rows.SelectMany(r => r.Chapters);
     /// <summary>
-    /// Chapter rows do not notify their book row, so call this after a chapter is toggled to update
-    /// the book's check.
+    /// True when any chapter in any book is unticked; books with no chapters add nothing, so an
+    /// empty library gives false.
     /// </summary>
-    public void RefreshChecked() => OnPropertyChanged(nameof(IsChecked));
+    private bool IsPartial => AllChapterRows.Any(c => !c.IsSelected);
+
+    private void UpdateBanner() =>
+        PartialBanner.Visibility = IsPartial ? Visibility.Visible : Visibility.Collapsed;
+
+    private void SelectAll_Click(object sender, RoutedEventArgs e)
+    {
+        // Each assignment raises that chapter's handler, so the banner and book checkboxes update
+        // chapter by chapter.
+        foreach (var c in AllChapterRows) c.IsSelected = true;
+    }
+
+    private void DeselectAll_Click(object sender, RoutedEventArgs e)
+    {
+        foreach (var c in AllChapterRows) c.IsSelected = false;
+    }
+
+    private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
+
+    private void Export_Click(object sender, RoutedEventArgs e)
+    {
+        // Example: a book with 3 chapters and 1 ticked yields a book holding that one chapter's
+        // Clone(); a book with none ticked is dropped.
+        var books = _rows.Select(r => new NaslagBook
+            {
+                Id = r.Item.Id,
+                Name = r.Item.Name,
+                Kind = r.Item.Kind,
+                Chapters = new System.Collections.ObjectModel.ObservableCollection<NaslagChapter>(
+                    r.Chapters.Where(c => c.IsSelected).Select(c => c.Item.Clone()))
+            })
+            .Where(b => b.Chapters.Count > 0)
+            .ToList();
+        if (books.Count == 0)
+        {
+            MessageBox.Show(this, "Selecteer minstens één hoofdstuk.", "Exporteren",
+                MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        var dialog = new Microsoft.Win32.SaveFileDialog
+        {
+            Title = "Naslag exporteren",
+            FileName = "HypnoNaslag.hkp",
+            Filter = "MelmeRen-bestand (*.hkp)|*.hkp",
+            DefaultExt = ".hkp"
+        };
+        // Cancelling the file picker leaves this window open with the selection intact.
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            // IsPartial is taken over all rows, including books dropped from the export.
+            var file = new NaslagFile { Books = books, IsPartial = IsPartial };
+            NaslagJson.SaveFile(NaslagResourceService.Package(file), dialog.FileName);
+            DialogResult = true;
+        }
+        catch (System.Exception ex)
+        {
+            // On failure the window stays open and DialogResult is left unset.
+            MessageBox.Show(this, ex.Message, "Exporteren mislukt",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
 }
