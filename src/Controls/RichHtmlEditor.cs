@@ -96,14 +96,13 @@ public partial class RichHtmlEditor : UserControl
     // Opens the token menu below the button.
     void Token_Click(object sender, RoutedEventArgs e)
     {
-        // Each item shows placeholder and name, but a click inserts only the name as HTML through
+        // Each item shows label and token, but a click inserts only the token as HTML through
         // InsertHtml, which does nothing before the page is ready.
         var menu = new ContextMenu { PlacementTarget = TokenButton, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-        foreach ((string placeholder, string name) in Personalization.MenuTokens)
+        foreach ((string label, string token) in Personalization.MenuTokens)
         {
-            string captured = name;
-            var item = new MenuItem { Header = $"{placeholder}  {name}" };
-            item.Click += (_, _) => InsertHtml(captured);
+            var item = new MenuItem { Header = $"{label}  {token}" };
+            item.Click += (_, _) => InsertHtml(token);
             menu.Items.Add(item);
         }
         menu.IsOpen = true;

@@ -56,7 +56,7 @@ public sealed class SearchableHtmlView : UserControl
         _web = null;
         _ready = false;
 
-        // Eerst de handvatten los.
+        // Eerst de event-handlers los.
         web.NavigationCompleted -= OnNavigationCompleted;
         // CoreWebView2 is null when initialisation never finished, so this handler was never
         // attached.
@@ -170,7 +170,7 @@ public sealed class SearchableHtmlView : UserControl
         }
     }
 
-    private const string TopicScheme = "hypno://topic/";
+    private const string TopicUrlPrefix = "hypno://topic/";
 
     internal static string? TopicIdFromUrl(string? url)
     {
@@ -179,20 +179,20 @@ public sealed class SearchableHtmlView : UserControl
             return null;
         }
 
-        if (!url.StartsWith(TopicScheme, StringComparison.OrdinalIgnoreCase))
+        if (!url.StartsWith(TopicUrlPrefix, StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
 
-        string id = url[TopicScheme.Length..].Trim('/').Trim();
+        string id = url[TopicUrlPrefix.Length..].Trim('/').Trim();
         return id.Length > 0 ? id : null;
     }
 
     private void Render()
     {
         _ready = false;
-        // Geladen HTML wist het zoekglas in de pagina; een lopende zoekopdracht
-        // wordt daarom opnieuw aangetikt zodra de pagina klaar is.
+        // Geladen HTML wist de zoekmarkeringen in de pagina; een lopende zoekopdracht
+        // wordt daarom opnieuw uitgevoerd zodra de pagina klaar is.
         _pendingTerm = string.IsNullOrWhiteSpace(_lastTerm) ? null : _lastTerm;
         _web?.CoreWebView2?.NavigateToString(NaslagPage.Build(Html ?? ""));
     }
@@ -260,9 +260,5 @@ public sealed class SearchableHtmlView : UserControl
         }
     }
 
-    private static string JsString(string value)
-    {
-        var encoded = JsonSerializer.Serialize(value);
-        return encoded;
-    }
+    private static string JsString(string value) => JsonSerializer.Serialize(value);
 }

@@ -61,22 +61,22 @@ public sealed class SudTrendChart : FrameworkElement
             return;
         }
 
-        double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        double pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         // With plotW 300 and n 4, sessions land at x 26, 126, 226 and 326; a single session is
         // centred at 176.
-        double PxX(int t) => lpad + (n <= 1 ? plotW / 2 : plotW * t / (n - 1));
+        double XForIndex(int t) => lpad + (n <= 1 ? plotW / 2 : plotW * t / (n - 1));
         // With plotH 100, score 10 maps to y 6 and score 0 to y 106.
-        double PyY(int v) => tpad + plotH - (v / 10.0) * plotH;
+        double YForScore(int v) => tpad + plotH - (v / 10.0) * plotH;
 
         FormattedText Text(string s) =>
-            new(s, Nl, FlowDirection.LeftToRight, LabelFace, 10, LabelBrush, dpi);
+            new(s, Nl, FlowDirection.LeftToRight, LabelFace, 10, LabelBrush, pixelsPerDip);
 
         // alignEnd puts the label's right edge on the tick, and the clamp keeps the text inside
         // the control's width.
-        void DateLabel(int x, bool alignEnd)
+        void DateLabel(int index, bool alignEnd)
         {
-            var ft = Text(ordered[x].CreatedAt.ToString("d MMM", Nl));
-            double fx = PxX(x) - (alignEnd ? ft.Width : 0);
+            var ft = Text(ordered[index].CreatedAt.ToString("d MMM", Nl));
+            double fx = XForIndex(index) - (alignEnd ? ft.Width : 0);
             fx = Math.Max(0, Math.Min(w - ft.Width, fx));
             dc.DrawText(ft, new Point(fx, tpad + plotH + 5));
         }
@@ -94,7 +94,7 @@ public sealed class SudTrendChart : FrameworkElement
                 {
                     continue;
                 }
-                var p = new Point(PxX(t), PyY(v));
+                var p = new Point(XForIndex(t), YForScore(v));
                 if (prev is Point q)
                 {
                     dc.DrawLine(pen, q, p);
@@ -108,7 +108,7 @@ public sealed class SudTrendChart : FrameworkElement
         var tick = new Pen(LabelBrush, 1);
         foreach (int lvl in new[] { 0, 5, 10 })
         {
-            double py = PyY(lvl);
+            double py = YForScore(lvl);
             dc.DrawLine(grid, new Point(lpad, py), new Point(w, py));
             var ft = Text(lvl.ToString());
             dc.DrawText(ft, new Point(lpad - ft.Width - 4, py - ft.Height / 2));
@@ -116,7 +116,7 @@ public sealed class SudTrendChart : FrameworkElement
 
         for (int t = 0; t < n; t++)
         {
-            double px = PxX(t);
+            double px = XForIndex(t);
             dc.DrawLine(tick, new Point(px, tpad + plotH), new Point(px, tpad + plotH + 4));
         }
         if (n == 1)

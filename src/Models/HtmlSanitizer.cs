@@ -47,12 +47,12 @@ namespace ValvoVio.Models
         /// A mutable entry for an element that is still open on the parse stack. It is converted
         /// into an ElementNode when it closes.
         /// </summary>
-        private sealed class El
+        private sealed class OpenElement
         {
             public string Tag;
             public string Attrs;
             public List<Node> Children = new();
-            public El(string tag, string attrs) { Tag = tag; Attrs = attrs; }
+            public OpenElement(string tag, string attrs) { Tag = tag; Attrs = attrs; }
         }
 
         /// <summary>
@@ -231,7 +231,7 @@ namespace ValvoVio.Models
             // Finished nodes go into root when no element is open, otherwise into the children of
             // the innermost open element.
             var root = new List<Node>();
-            var stack = new List<El>();
+            var stack = new List<OpenElement>();
             void Append(Node node)
             {
                 if (stack.Count == 0) root.Add(node);
@@ -251,7 +251,7 @@ namespace ValvoVio.Models
                 if (idx < 0) return;
                 while (stack.Count > idx)
                 {
-                    El el = stack[^1];
+                    OpenElement el = stack[^1];
                     stack.RemoveAt(stack.Count - 1);
                     var node = new ElementNode { Tag = el.Tag, Attrs = el.Attrs, Children = el.Children };
                     if (stack.Count == 0) root.Add(node);
@@ -296,7 +296,7 @@ namespace ValvoVio.Models
                     // An unclosed li is closed when a sibling li opens directly on top of it. For
                     // example "<ul><li>a<li>b</ul>" yields two items instead of nested ones.
                     if (tag == "li" && stack.Count > 0 && stack[^1].Tag == "li") CloseTag("li");
-                    stack.Add(new El(tag, attrs));
+                    stack.Add(new OpenElement(tag, attrs));
                 }
                 else
                 {
@@ -312,7 +312,7 @@ namespace ValvoVio.Models
             // unwinds them.
             while (stack.Count > 0)
             {
-                El el = stack[^1];
+                OpenElement el = stack[^1];
                 stack.RemoveAt(stack.Count - 1);
                 var node = new ElementNode { Tag = el.Tag, Attrs = el.Attrs, Children = el.Children };
                 if (stack.Count == 0) root.Add(node);
@@ -369,9 +369,9 @@ namespace ValvoVio.Models
                         sb.Append(c != null && txt.Trim().Length > 0 ? $"<span style=\"color:{c}\">{txt}</span>" : txt);
                         break;
                     case "a":
-                        string at = RenderInline(el.Children);
+                        string linkText = RenderInline(el.Children);
                         string? href = AnchorHref(el.Attrs);
-                        sb.Append(href != null && at.Trim().Length > 0 ? $"<a href=\"{href}\">{at}</a>" : at);
+                        sb.Append(href != null && linkText.Trim().Length > 0 ? $"<a href=\"{href}\">{linkText}</a>" : linkText);
                         break;
                     // Inside inline content a line break becomes a space, because a paragraph
                     // cannot be split at this level.
@@ -496,9 +496,9 @@ namespace ValvoVio.Models
                     }
                     case "a":
                     {
-                        string at = RenderInline(el.Children);
+                        string linkText = RenderInline(el.Children);
                         string? href = AnchorHref(el.Attrs);
-                        para.Append(href != null && at.Trim().Length > 0 ? $"<a href=\"{href}\">{at}</a>" : at);
+                        para.Append(href != null && linkText.Trim().Length > 0 ? $"<a href=\"{href}\">{linkText}</a>" : linkText);
                         break;
                     }
                     // Unknown elements contribute their children's inline rendering to the current

@@ -135,17 +135,17 @@ public static class NaslagMerge
                 items.Add(new NaslagMergeItem { BookId = Guid.Empty, BookName = impBook.Name, Kind = new NaslagNewBook { Book = impBook } });
                 continue;
             }
-            foreach (var imp in impBook.Chapters)
+            foreach (var impChapter in impBook.Chapters)
             {
                 // Chapters follow the same name rule; an unmatched chapter is reported whole, and
                 // its topics are not compared one by one.
-                var chapter = book.Chapters.FirstOrDefault(c => !string.IsNullOrEmpty(c.Name) && c.Name == imp.Name);
+                var chapter = book.Chapters.FirstOrDefault(c => !string.IsNullOrEmpty(c.Name) && c.Name == impChapter.Name);
                 if (chapter is null)
                 {
-                    items.Add(new NaslagMergeItem { BookId = book.Id, BookName = book.Name, Kind = new NaslagNewChapter { Chapter = imp } });
+                    items.Add(new NaslagMergeItem { BookId = book.Id, BookName = book.Name, Kind = new NaslagNewChapter { Chapter = impChapter } });
                     continue;
                 }
-                foreach (var impTopic in imp.Topics)
+                foreach (var impTopic in impChapter.Topics)
                 {
                     // Topics pair by name too. A paired topic counts as changed when its text
                     // differs or its Resource serializes to different JSON, so resources compare

@@ -158,9 +158,9 @@ public static class NaslagJson
             if (topicsOld.Count == 0) return [];
             var chapter = new NaslagChapter { Name = "Algemeen" };
             foreach (var t in topicsOld) chapter.Topics.Add(t);
-            var boek = new NaslagBook { Name = "Principles 1.0" };
-            boek.Chapters.Add(chapter);
-            var books = new List<NaslagBook> { boek };
+            var book = new NaslagBook { Name = "Principles 1.0" };
+            book.Chapters.Add(chapter);
+            var books = new List<NaslagBook> { book };
             try { Save(books, path); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             return books;
         }

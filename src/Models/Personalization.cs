@@ -84,16 +84,16 @@ namespace ValvoVio.Models
                 html = html.Replace(token, value);
 
             // De oude `<X>`-placeholders blijven werken; daarvoor in de plaats de voornaam.
-            string rawX = Esc(FirstName);
+            string escapedFirstName = Esc(FirstName);
             // When the first name is empty, the legacy placeholders stay visible instead of
             // disappearing from the handout.
-            if (rawX.Length > 0)
+            if (escapedFirstName.Length > 0)
             {
                 // Both the escaped and the raw spellings are covered, because the placeholder may
                 // appear as escaped text or as a literal tag-like string. For example, "Hallo
                 // &lt;X&gt;" with the first name "Eva" becomes "Hallo Eva".
                 foreach (var literal in new[] { "&lt;X&gt;", "&lt;x&gt;", "<X>", "<x>" })
-                    html = html.Replace(literal, rawX);
+                    html = html.Replace(literal, escapedFirstName);
             }
             return html;
         }

@@ -1103,25 +1103,25 @@ public sealed class AppStore
     /// </summary>
     public string GenerateSessionHtml(TherapySession session)
     {
-        var sb = new List<string>();
+        var parts = new List<string>();
         foreach (var step in SessionStepsFor(session))
         {
             var sel = session.Selection(step.Id); if (sel == null) continue;
-            sb.Add($"<h2{ColorStyle(step.NameColorHex)}>{EscapeHtml(step.Name)}</h2>");
+            parts.Add($"<h2{ColorStyle(step.NameColorHex)}>{EscapeHtml(step.Name)}</h2>");
             // Step text and substep descriptions are inserted as stored HTML; only names are
             // escaped.
-            if (sel.IncludeText && !string.IsNullOrEmpty(step.Text)) sb.Add(step.Text);
+            if (sel.IncludeText && !string.IsNullOrEmpty(step.Text)) parts.Add(step.Text);
             foreach (var sub in OrderedSubsteps(step, sel))
                 if (sel.IncludedSubstepIds.Contains(sub.Id))
                 {
                     // A substep named exactly like its step gets no separate heading, so the step
                     // name is not repeated.
                     if (sub.Name != step.Name)
-                        sb.Add($"<h3{ColorStyle(sub.NameColorHex)}>{EscapeHtml(sub.Name)}</h3>");
-                    if (!string.IsNullOrEmpty(sub.Description)) sb.Add(sub.Description);
+                        parts.Add($"<h3{ColorStyle(sub.NameColorHex)}>{EscapeHtml(sub.Name)}</h3>");
+                    if (!string.IsNullOrEmpty(sub.Description)) parts.Add(sub.Description);
                 }
         }
-        return PersonalizationFor(session).Apply(string.Concat(sb));
+        return PersonalizationFor(session).Apply(string.Concat(parts));
     }
 
     /// <summary>

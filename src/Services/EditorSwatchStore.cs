@@ -13,19 +13,15 @@ public static class EditorSwatchStore
         "#E53935", "#FB8C00", "#F9A825", "#43A047", "#00897B", "#1E88E5", "#8E24AA", "#D81B60", "#757575"
     ];
 
-    /// <summary>
-    /// Because this property is named File, System.IO.File must be written out in full throughout
-    /// the class.
-    /// </summary>
-    private static string File => System.IO.Path.Combine(AppPaths.DataDir, "editorSwatches.txt");
+    private static string FilePath => Path.Combine(AppPaths.DataDir, "editorSwatches.txt");
 
     public static List<string> Load()
     {
         try
         {
-            if (System.IO.File.Exists(File))
+            if (File.Exists(FilePath))
             {
-                var parts = System.IO.File.ReadAllText(File).Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
+                var parts = File.ReadAllText(FilePath).Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
                 if (parts.Count > 0) return parts;
             }
         }
@@ -37,6 +33,6 @@ public static class EditorSwatchStore
 
     public static void Save(IEnumerable<string> hexes)
     {
-        try { System.IO.File.WriteAllText(File, string.Join(",", hexes)); } catch { }
+        try { File.WriteAllText(FilePath, string.Join(",", hexes)); } catch { }
     }
 }

@@ -47,8 +47,8 @@ public static class PdfImporter {
     /// Joiner's list test on the following line; unlike ReListItem it takes only lower-case letter
     /// markers, so a wrapped sentence starting with "A. " can still be joined.
     /// </summary>
-    private static readonly Regex ReListB = new(@"^\s*(\d+[.)]|[a-z][.)]|[\-–—•·*])\s", RegexOptions.Compiled);
-    private static readonly Regex ReNumB = new(@"^\d+$", RegexOptions.Compiled);
+    private static readonly Regex ReNextLineListItem = new(@"^\s*(\d+[.)]|[a-z][.)]|[\-–—•·*])\s", RegexOptions.Compiled);
+    private static readonly Regex ReNumberOnly = new(@"^\d+$", RegexOptions.Compiled);
     /// <summary>
     /// A line ending in sentence punctuation, optionally followed by one closing quote, bracket or
     /// parenthesis, counts as finished, so the next line starts after a &lt;br&gt;.
@@ -208,11 +208,11 @@ public static class PdfImporter {
 
         // Group into lines by baseline y, highest line first
         // (the PDF y-axis points up, so larger y is higher on the page).
-        var lineBuckets = letters.OrderByDescending(l => l.StartBaseLine.Y).ToList();
+        var sortedLetters = letters.OrderByDescending(l => l.StartBaseLine.Y).ToList();
         var grouped = new List<List<Letter>>();
         var current = new List<Letter>();
         double? currentY = null;
-        foreach (var l in lineBuckets) {
+        foreach (var l in sortedLetters) {
             double y = l.StartBaseLine.Y;
             if (current.Count == 0) { current.Add(l); currentY = y; continue; }
             // The gap is measured from the line's first, highest baseline rather than the previous
@@ -274,12 +274,12 @@ public static class PdfImporter {
     private static Segment BuildLine(List<Cell> cells, double size, double topY) {
         // Leaders collapse before trimming, so a leader at either end of a line disappears
         // entirely.
-        var (cells2, hadLeaders) = CollapseLeaders(cells);
+        var (collapsed, hadLeaders) = CollapseLeaders(cells);
         // Trim whitespace both ends.
-        int start = 0, end = cells2.Count;
-        while (start < end && char.IsWhiteSpace(cells2[start].Ch)) start++;
-        while (end > start && char.IsWhiteSpace(cells2[end - 1].Ch)) end--;
-        var trimmed = cells2.GetRange(start, end - start);
+        int start = 0, end = collapsed.Count;
+        while (start < end && char.IsWhiteSpace(collapsed[start].Ch)) start++;
+        while (end > start && char.IsWhiteSpace(collapsed[end - 1].Ch)) end--;
+        var trimmed = collapsed.GetRange(start, end - start);
         string text = new string(trimmed.Select(x => x.Ch).ToArray());
         // A line of only whitespace or leaders keeps its size and height but has empty Text and
         // Html, which later ends a paragraph.
@@ -291,17 +291,17 @@ public static class PdfImporter {
         while (k < trimmed.Count) {
             // Each run of identical style gets one tag pair, with bold outside italic and closed
             // in reverse; bold "ab" then plain "c" gives <b>ab</b>c.
-            var (_, b, i) = trimmed[k];
+            var (_, bold, italic) = trimmed[k];
             int j = k;
             var run = new StringBuilder();
-            while (j < trimmed.Count && trimmed[j].Bold == b && trimmed[j].Italic == i) {
+            while (j < trimmed.Count && trimmed[j].Bold == bold && trimmed[j].Italic == italic) {
                 run.Append(trimmed[j].Ch);
                 j++;
             }
-            string o = "", c2 = "";
-            if (b) { o += "<b>"; c2 = "</b>" + c2; }
-            if (i) { o += "<i>"; c2 = "</i>" + c2; }
-            sb.Append(o).Append(Escape(run.ToString())).Append(c2);
+            string openTags = "", closeTags = "";
+            if (bold) { openTags += "<b>"; closeTags = "</b>" + closeTags; }
+            if (italic) { openTags += "<i>"; closeTags = "</i>" + closeTags; }
+            sb.Append(openTags).Append(Escape(run.ToString())).Append(closeTags);
             k = j;
         }
 
@@ -320,8 +320,8 @@ public static class PdfImporter {
     /// of dots, and four in a row count as a leader even when the PDF put spaces between them.
     /// </summary>
     private static (List<Cell> cells, bool hadLeaders) CollapseLeaders(List<Cell> cells) {
-        var out2 = new List<Cell>(cells.Count);
-        bool had = false;
+        var collapsed = new List<Cell>(cells.Count);
+        bool hadLeaders = false;
         int i = 0;
         while (i < cells.Count) {
             if (LeaderDots.Contains(cells[i].Ch)) {
@@ -336,16 +336,16 @@ public static class PdfImporter {
                 // With fewer than four dots only the current character is copied, and the
                 // remaining dots are rescanned on later iterations.
                 if (dots >= 4) {
-                    out2.Add(new Cell(' ', false, false));
-                    had = true;
+                    collapsed.Add(new Cell(' ', false, false));
+                    hadLeaders = true;
                     i = j;
                     continue;
                 }
             }
-            out2.Add(cells[i]);
+            collapsed.Add(cells[i]);
             i++;
         }
-        return (out2, had);
+        return (collapsed, hadLeaders);
     }
 
     /// <summary>
@@ -452,8 +452,8 @@ public static class PdfImporter {
     private static string Joiner(string a, string b, int fullLen) {
         // Checks run in order and the first match decides; only a full-width line without a
         // sentence end, followed by a non-list, non-number line, joins with a space.
-        if (ReListB.IsMatch(b)) return "<br>";
-        if (ReNumB.IsMatch(b)) return "<br>";
+        if (ReNextLineListItem.IsMatch(b)) return "<br>";
+        if (ReNumberOnly.IsMatch(b)) return "<br>";
         if (ReSentEnd.IsMatch(a)) return "<br>";
         // With threshold 50, a 42-character line stopped short of the margin, so the next line
         // starts after a <br>.
@@ -468,10 +468,10 @@ public static class PdfImporter {
         if (lens.Count == 0) return 40;
         // Picks the length at 90% of the sorted list; with 21 lengths, index (int)(20 × 0.9) = 18,
         // and if that is 70 the threshold is 56.
-        int p85 = lens[(int)((lens.Count - 1) * 0.9)];
+        int p90 = lens[(int)((lens.Count - 1) * 0.9)];
         // Never below 24, so a document of short lines still needs lines of 24 characters before
         // joining with a space.
-        return Math.Max(24, (int)(p85 * 0.8));
+        return Math.Max(24, (int)(p90 * 0.8));
     }
 
     /// <summary>The most common glyph size among lines, which is taken as the document's body text size.</summary>

@@ -115,9 +115,9 @@ public sealed class ShellViewModel : ObservableObject
             if (book.Matches(_naslagSearch)) NaslagBookTree.Add(book);
         NaslagTree.Clear();
         // With no book open, the chapter tree stays empty.
-        if (_selectedNaslagBook is not { } book2) return;
+        if (_selectedNaslagBook is not { } openBook) return;
         var q = _naslagSearch.Trim();
-        foreach (var ch in book2.Chapters)
+        foreach (var ch in openBook.Chapters)
         {
             // Chapters that fail the match are left out entirely. While searching, a matching
             // chapter is shown as a new object that carries only its Id, Name and matching topics.

@@ -35,7 +35,6 @@ public partial class NaslagDetailView : UserControl
         set => SetValue(IsEditingProperty, value);
     }
 
-    private bool _wasNew = false;
     /// <summary>
     /// Set while FindBox.Text is assigned in code, so the TextChanged handler does not start a
     /// second search.
@@ -62,8 +61,7 @@ public partial class NaslagDetailView : UserControl
         var topic = Current;
         // A topic whose name and text are both empty counts as just created and opens straight in
         // the editor; any other topic opens read-only.
-        _wasNew = topic != null && string.IsNullOrEmpty(topic.Name) && string.IsNullOrEmpty(topic.Text);
-        IsEditing = _wasNew;
+        IsEditing = topic != null && string.IsNullOrEmpty(topic.Name) && string.IsNullOrEmpty(topic.Text);
 
         UpdateChapterLabel();
         UpdateNavButtons();
@@ -211,9 +209,8 @@ public partial class NaslagDetailView : UserControl
                 var chItem = new MenuItem { Header = $"{book.DisplayTitle} › {chapter.DisplayTitle}" };
                 foreach (var topic in topics)
                 {
-                    var target = topic;
-                    var item = new MenuItem { Header = target.DisplayTitle };
-                    item.Click += (_, _) => InsertTopicLink(target);
+                    var item = new MenuItem { Header = topic.DisplayTitle };
+                    item.Click += (_, _) => InsertTopicLink(topic);
                     chItem.Items.Add(item);
                 }
                 menu.Items.Add(chItem);
@@ -236,12 +233,12 @@ public partial class NaslagDetailView : UserControl
     {
         var url = PromptForUrl(initial);
         if (url == null) return;
-        var trimmed = NaslagLink.NormalizeURL(url);
+        var normalized = NaslagLink.NormalizeURL(url);
         // A cancelled prompt or a URL that NormalizeURL rejects inserts nothing and shows no
         // message.
-        if (trimmed == null) return;
+        if (normalized == null) return;
         // label = the url itself
-        Editor.InsertLink(trimmed, HtmlEscape(trimmed));
+        Editor.InsertLink(normalized, HtmlEscape(normalized));
     }
 
     private static string HtmlEscape(string s) =>
@@ -300,7 +297,6 @@ public partial class NaslagDetailView : UserControl
         }
         // rebuild tree so title changes appear in the list
         Shell?.RebuildNaslagTree();
-        _wasNew = false;
         IsEditing = false;
         UpdateChapterLabel();
         UpdateNavButtons();
