@@ -42,8 +42,8 @@ internal sealed class SwatchEditorWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ResizeMode = ResizeMode.NoResize;
 
-        // Input that is not six digits after the leading '#' is stripped starts all three sliders
-        // at black, 0, 0, 0.
+        // Input that is not six characters once the leading '#' is stripped starts all three
+        // sliders at black, 0, 0, 0.
         var c = EditorColorPickerWindow.ParseHex(initialHex);
         // The values are set before the ValueChanged handlers exist, so the preview is painted by
         // the explicit UpdatePreview call and not by these assignments.

@@ -8,7 +8,7 @@ using System.Text.Json.Serialization;
 namespace ValvoVio.Models;
 
 /// <summary>
-/// Per-substap auswählbare Inhalte einer Sitzungsstufe.
+/// Per substap te kiezen inhoud van een sessiestap.
 /// </summary>
 public sealed class SessionStepSelection
 {
@@ -23,12 +23,12 @@ public sealed class SessionStepSelection
     /// </summary>
     [JsonPropertyName("includeText")] public bool IncludeText { get; set; } = true;
     [JsonPropertyName("includedSubstepIDs")] public List<Guid> IncludedSubstepIds { get; set; } = [];
-    /// <summary>Reihenfolge der Substap-IDs.</summary>
+    /// <summary>Volgorde van de substap-ID's.</summary>
     [JsonPropertyName("substepOrder")] public List<Guid> SubstepOrder { get; set; } = [];
     [JsonPropertyName("expanded")] public bool Expanded { get; set; } = true;
 }
 
-/// <summary>Gesprächs- und Sitzungsbuchhaltung.</summary>
+/// <summary>Verslag van gesprek en sessie.</summary>
 public sealed class SessionReport
 {
     [JsonPropertyName("goal")] public string Goal { get; set; } = "";
@@ -57,7 +57,7 @@ public sealed class SessionReport
         (Techniques?.Any(value => !string.IsNullOrWhiteSpace(value)) ?? false);
 }
 
-/// <summary>Markierung und Notiz je Sitzungsstufe.</summary>
+/// <summary>Markering en notitie per sessiestap.</summary>
 public sealed class SessionStepAnnotation
 {
     [JsonPropertyName("stepID")] public Guid StepId { get; set; }

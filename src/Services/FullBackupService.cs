@@ -211,9 +211,9 @@ public static class FullBackupService
         var nonce = RandomNumberGenerator.GetBytes(NonceLength);
         var header = new byte[HeaderLength];
         EncryptionMagic.CopyTo(header, 0);
-        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(8, 4), EncryptionRounds);
+        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(EncryptionMagic.Length, 4), EncryptionRounds);
         salt.CopyTo(header, 12);
-        nonce.CopyTo(header, SaltLength + NonceLength);
+        nonce.CopyTo(header, 12 + SaltLength);
 
         var passwordBytes = Encoding.UTF8.GetBytes(password);
         var key = Rfc2898DeriveBytes.Pbkdf2(passwordBytes, salt, EncryptionRounds, HashAlgorithmName.SHA256, 32);
@@ -266,13 +266,13 @@ public static class FullBackupService
             throw new InvalidDataException("Dit is geen geldige versleutelde MelmeRen-back-up.");
         }
 
-        var rounds = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(8, 4));
+        var rounds = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(EncryptionMagic.Length, 4));
         if (rounds is < 10_000 or > 2_000_000)
             throw new InvalidDataException("Dit is geen geldige versleutelde MelmeRen-back-up.");
 
         var header = data.AsSpan(0, HeaderLength).ToArray();
         var salt = data.AsSpan(12, SaltLength).ToArray();
-        var nonce = data.AsSpan(SaltLength + NonceLength, NonceLength).ToArray();
+        var nonce = data.AsSpan(12 + SaltLength, NonceLength).ToArray();
         var cipherLength = data.Length - HeaderLength - TagLength;
         var cipher = data.AsSpan(HeaderLength, cipherLength);
         var tag = data.AsSpan(HeaderLength + cipherLength, TagLength);

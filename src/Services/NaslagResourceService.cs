@@ -108,7 +108,7 @@ public static class NaslagResourceService
             .Where(fileName => !string.IsNullOrEmpty(fileName))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var path in Directory.EnumerateFiles(AppPaths.DataDir, "naslag-resource-*"))
+        foreach (var path in Directory.EnumerateFiles(AppPaths.DataDir, Prefix + "*"))
         {
             if (referenced.Contains(Path.GetFileName(path))) continue;
             // A file that cannot be deleted, for example one still open, is left for a later run.

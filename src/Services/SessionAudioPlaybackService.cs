@@ -119,7 +119,7 @@ public sealed class SessionAudioPlaybackService : IDisposable
     {
         // The loop decision is made before disposal. Looping reopens the file through
         // StartSession, so the clip starts again from the beginning.
-        var shouldLoop = !_disposing && _sessionWanted == true && _settings?.Loops == true;
+        var shouldLoop = !_disposing && _sessionWanted && _settings?.Loops == true;
         DisposeSessionPlayer();
         if (shouldLoop)
         {

@@ -43,8 +43,7 @@ public static partial class WebImporter
 
         var html = await Http.GetStringAsync(url);
 
-        var config = Configuration.Default;
-        var context = BrowsingContext.New(config);
+        var context = BrowsingContext.New(Configuration.Default);
         var document = await context.OpenAsync(req =>
         {
             req.Content(html);
@@ -81,7 +80,7 @@ public static partial class WebImporter
 
         // The first article element wins, then the first main, then the body. With none of them
         // the result is empty.
-        var root = doc.QuerySelector("article") ?? doc.QuerySelector("main") ?? (INode?)doc.Body;
+        var root = doc.QuerySelector("article") ?? doc.QuerySelector("main") ?? doc.Body;
         var blocks = new List<string>();
         if (root is not null) Walk(root, blocks);
 

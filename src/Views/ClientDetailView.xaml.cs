@@ -91,7 +91,7 @@ public partial class ClientDetailView : UserControl
             ? System.Windows.Media.Brushes.DimGray
             : System.Windows.Media.Brushes.Black;
 
-        // The "session-" and "intake-" prefixes keep equal numeric ids from colliding in the
+        // The "session-" and "intake-" prefixes keep equal ids from colliding in the
         // tie-break sort. Each row sets only one of Session or Intake, and both the filter and the
         // row buttons' DataTriggers rely on that.
         var rows = sessions.Select(s => new ClientTimelineRow

@@ -64,7 +64,6 @@ namespace ValvoVio.Views
             MinHeight = 520;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-            // ✅ Sticky toolbar pakt zichzelf gewoon op, ook bij schuiven
             var root = new DockPanel();
             // The toolbar is added before the ScrollViewer because a DockPanel stretches its last
             // child over the remaining space. Only the body scrolls and the toolbar stays at the

@@ -40,7 +40,7 @@ public sealed class NaslagExportBookRow : ObservableObject
             // No chapters counts as unchecked. When all are selected the check is true, when some
             // are selected it is null, and when none are it is false; for example, 2 of 3 selected
             // gives null.
-            return Chapters.Any(c => c.IsSelected) ? (bool?)null : false;
+            return Chapters.Any(c => c.IsSelected) ? null : false;
         }
         set
         {
